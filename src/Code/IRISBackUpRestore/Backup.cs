@@ -87,8 +87,8 @@ namespace IRISBackupRestore
                     new AuditMessage("BackUpRestore.BackUp.Create", vUserName, 0, "Create BackUp Request -> Begin"), true);
 
                 // Create BackUp Directory Structure
-                DirectoryInfo _vDirectoryStructure = new DirectoryInfo(string.Format("{0}\\IRIS-Backup-{1}-{2}",
-                    vSystemBackupFolderPath, DateTime.Now.ToString("yyyyMMdd"), DateTime.Now.ToString("HHmmss")));
+                DirectoryInfo _vDirectoryStructure = new DirectoryInfo(Path.Combine(vSystemBackupFolderPath, string.Format("IRIS-Backup-{0}-{1}",
+                    DateTime.Now.ToString("yyyyMMdd"), DateTime.Now.ToString("HHmmss"))));
                 if (File.Exists(_vDirectoryStructure.FullName))
                 {
                     throw new ApplicationException(String.Format("Trying To Create An Existing File - {0}", _vDirectoryStructure.FullName));
@@ -110,7 +110,7 @@ namespace IRISBackupRestore
 
                 // Establish Picture Map File
                 using (StreamWriter sw = new StreamWriter(
-                    string.Format("{0}\\{1}", _vDirectoryStructure.FullName, "PictureToOrigFolderMap.txt"), true))
+                    Path.Combine(_vDirectoryStructure.FullName, "PictureToOrigFolderMap.txt"), true))
                 {
                     //  Split Picture Folders String Into Array
                     vPictureFolders_SplitArray = vPictureFolders.Split(",".ToCharArray());
@@ -120,7 +120,7 @@ namespace IRISBackupRestore
                     {
                         //  Create Picture Backups
                         CreatePictureBackup(_vDirectoryStructure.FullName, sw,
-                            String.Format("{0}\\{1}", vWebSitePath, vPictureFolders_SplitArray[i]), i);
+                            Path.Combine(vWebSitePath, vPictureFolders_SplitArray[i]), i);
                     }
 
                 }
@@ -175,7 +175,7 @@ namespace IRISBackupRestore
         {
             // Instantiate Picture Backup Folder Structure 
             DirectoryInfo vPictureBackupFolderStructure = new DirectoryInfo(
-                string.Format("{0}\\Picture-{1}", vBackUpFolderSpec, vIndex));
+                Path.Combine(vBackUpFolderSpec, string.Format("Picture-{0}", vIndex)));
 
             // Record Audit Message
             Utility.LeaveAuditTrail(_vAuditMessageCollection, _vIRIS_Core_ConnectionString,
@@ -225,7 +225,7 @@ namespace IRISBackupRestore
                 ServerConnection vServerConnection = new ServerConnection(vConn);
                 Microsoft.SqlServer.Management.Smo.Server vServer = new Microsoft.SqlServer.Management.Smo.Server(vServerConnection);
                 BackupDeviceItem vBackupDeviceItem =
-                    new BackupDeviceItem(string.Format("{0}\\{1}.bak", vBackupFolderSpec, vDBName), DeviceType.File);
+                    new BackupDeviceItem(Path.Combine(vBackupFolderSpec, string.Format("{0}.bak", vDBName)), DeviceType.File);
                 Microsoft.SqlServer.Management.Smo.Backup backUp = new Microsoft.SqlServer.Management.Smo.Backup();
                 backUp.Devices.Add(vBackupDeviceItem);
                 backUp.Action = BackupActionType.Database;

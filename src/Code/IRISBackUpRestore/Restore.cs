@@ -40,7 +40,7 @@ namespace IRISBackupRestore
                 Utility.LeaveAuditTrail(_vAuditMessageCollection, _vIRIS_Core_ConnectionString, 
                     new AuditMessage("BackUpRestore.Restore.RestoreFromBackUp", vUserName, 0, String.Format("Restore Using Backup At: {0} -> Begin", vBackUpFolderName)), true);
 
-                using (StreamReader sr = new StreamReader(String.Format("{0}\\{1}", vBackUpFolderName, "PictureToOrigFolderMap.txt")))
+                using (StreamReader sr = new StreamReader(Path.Combine(vBackUpFolderName, "PictureToOrigFolderMap.txt")))
                 {
                     string mapFolderSpec;
                     string[] mapFolderArray = new string[0];
@@ -136,7 +136,7 @@ namespace IRISBackupRestore
                 ServerConnection vServerConnection = new ServerConnection(vConn);
                 Microsoft.SqlServer.Management.Smo.Server vServer = new Microsoft.SqlServer.Management.Smo.Server(vServerConnection);
                 BackupDeviceItem vBackupDeviceItem =
-                    new BackupDeviceItem(string.Format("{0}\\{1}.bak", vBackupFolderSpec, vDBName), DeviceType.File);
+                    new BackupDeviceItem(Path.Combine(vBackupFolderSpec, string.Format("{0}.bak", vDBName)), DeviceType.File);
                 Microsoft.SqlServer.Management.Smo.Restore restore = new Microsoft.SqlServer.Management.Smo.Restore();
                 restore.Devices.Add(vBackupDeviceItem);
                 restore.NoRecovery = false;

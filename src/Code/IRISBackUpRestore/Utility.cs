@@ -37,7 +37,7 @@ namespace IRISBackupRestore
                 {
                     if (_vDir.Exists)
                     {
-                        string strNewDirectory = vDirDestination.FullName + "\\" + _vDir.FullName.Remove(0, vDirSource.FullName.Length);
+                        string strNewDirectory = vDirDestination.FullName + Path.DirectorySeparatorChar + _vDir.FullName.Remove(0, vDirSource.FullName.Length);
                         Directory.CreateDirectory(strNewDirectory);
                     }
                 }
@@ -47,7 +47,7 @@ namespace IRISBackupRestore
                 {
                     if (_vFile.Exists)
                     {
-                        string strNewFile = vDirDestination.FullName + "\\" + _vFile.FullName.Remove(0, vDirSource.FullName.Length);
+                        string strNewFile = vDirDestination.FullName + Path.DirectorySeparatorChar + _vFile.FullName.Remove(0, vDirSource.FullName.Length);
                         _vFile.CopyTo(strNewFile, true);
                     }
                 }
