@@ -30,6 +30,11 @@ namespace SqlServerStandIn
         readonly object _files = new object();
         long _lastTransaction;
 
+        static byte[] VersionBytes
+        {
+            get { var v = System.Version.Parse(Version); return new[] { (byte)v.Major, (byte)v.Minor, (byte)(v.Build >> 8), (byte)v.Build }; }
+        }
+
         public TdsServer(string dataFolder, int port)
         {
             _dataFolder = dataFolder;
@@ -158,10 +163,10 @@ namespace SqlServerStandIn
 
         static void PreLogin(BinaryWriter w)
         {
-            var v = System.Version.Parse(Version);
             // VERSION at offset 11 (6 bytes), ENCRYPTION at offset 17 (1 byte: NOT_SUP), terminator
-            w.Write(new byte[] { 0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF,
-                (byte)v.Major, (byte)v.Minor, (byte)(v.Build >> 8), (byte)v.Build, 0, 0, 0x02 });
+            w.Write(new byte[] { 0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF });
+            w.Write(VersionBytes);
+            w.Write(new byte[] { 0, 0, 0x02 });
         }
 
         bool Login(BinaryWriter w, byte[] login, Session session)
@@ -176,13 +181,12 @@ namespace SqlServerStandIn
             session.LoginDatabase = session.Database = database;
             EnvChange(w, 1, Chars(database), Chars("master"));
             EnvChange(w, 7, Bytes(Collation), Bytes());
-            var v = System.Version.Parse(Version);
             byte[] name = Chars("SQL Server stand-in");
             w.Write((byte)0xAD);
             w.Write((ushort)(1 + 4 + name.Length + 4));
             w.Write(new byte[] { 1, 0x74, 0x00, 0x00, 0x04 });
             w.Write(name);
-            w.Write(new byte[] { (byte)v.Major, (byte)v.Minor, (byte)(v.Build >> 8), (byte)v.Build });
+            w.Write(VersionBytes);
             Done(w, 0xFD, 0x00, 0);
             return true;
         }
