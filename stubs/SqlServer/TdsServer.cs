@@ -201,9 +201,8 @@ namespace SqlServerStandIn
                     EnvChange(w, 8, Bytes(session.Descriptor), Bytes());
                     break;
                 case 7: // COMMIT
-                    lock (_files)
-                        foreach ((string database, string row) in session.Transaction ?? new List<(string, string)>())
-                            File.AppendAllText(DatabaseFile(database), row + "\n");
+                    foreach ((string database, string row) in session.Transaction ?? new List<(string, string)>())
+                        AppendRow(database, row);
                     session.Transaction = null;
                     EnvChange(w, 9, Bytes(), Bytes(session.Descriptor));
                     break;
@@ -230,14 +229,14 @@ namespace SqlServerStandIn
             }
             if ((m = Regex.Match(sql, "^use " + Name + "$", RegexOptions.IgnoreCase)).Success)
             {
-                string database = Existing(m.Groups[1].Value.Replace("]]", "]"));
+                string database = NamedDatabase(m);
                 EnvChange(w, 1, Chars(database), Chars(session.Database));
                 session.Database = database;
             }
             else if ((m = Regex.Match(sql, "^BACKUP DATABASE " + Name + " TO " + Disk, RegexOptions.Singleline)).Success)
-                CopyFile(DatabaseFile(Existing(m.Groups[1].Value.Replace("]]", "]"))), m.Groups[2].Value.Replace("''", "'"), true);
+                CopyFile(DatabaseFile(NamedDatabase(m)), m.Groups[2].Value.Replace("''", "'"), true);
             else if ((m = Regex.Match(sql, "^RESTORE DATABASE " + Name + " FROM " + Disk + " WITH .*\\bREPLACE\\b", RegexOptions.Singleline)).Success)
-                CopyFile(m.Groups[2].Value.Replace("''", "'"), DatabaseFile(Existing(m.Groups[1].Value.Replace("]]", "]"))), false);
+                CopyFile(m.Groups[2].Value.Replace("''", "'"), DatabaseFile(NamedDatabase(m)), false);
             else
                 throw new NotSupportedException(sql.Length > 200 ? sql.Substring(0, 200) + "..." : sql);
             Done(w, 0xFD, 0x00, 0);
@@ -268,7 +267,7 @@ namespace SqlServerStandIn
             string row = JsonSerializer.Serialize(new[] { "ProcName", "TimeStamp", "UserName", "Status", "TheDetails" }
                 .ToDictionary(column => column, column => parameters.GetValueOrDefault("@" + column)));
             if (session.Transaction != null) session.Transaction.Add((session.Database, row));
-            else lock (_files) File.AppendAllText(DatabaseFile(session.Database), row + "\n");
+            else AppendRow(session.Database, row);
             w.Write((byte)0x79); // RETURNSTATUS 0
             w.Write(0);
             Done(w, 0xFE, 0x00, 0);
@@ -363,6 +362,14 @@ namespace SqlServerStandIn
         static byte[] Chars(string text) => new[] { (byte)text.Length }.Concat(Encoding.Unicode.GetBytes(text)).ToArray();
 
         static byte[] Bytes(params byte[] value) => new[] { (byte)value.Length }.Concat(value).ToArray();
+
+        void AppendRow(string database, string row)
+        {
+            lock (_files) File.AppendAllText(DatabaseFile(database), row + "\n");
+        }
+
+        // The existing database that a statement names in brackets.
+        string NamedDatabase(Match m) => Existing(m.Groups[1].Value.Replace("]]", "]"));
 
         bool Exists(string database) => database.Equals("master", StringComparison.OrdinalIgnoreCase) || File.Exists(DatabaseFile(database));
 
