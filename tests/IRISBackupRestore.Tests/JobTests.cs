@@ -111,6 +111,11 @@ namespace IRISBackupRestore.Tests
             List<string> messages = Messages(restore.GetFirstAuditMessage, restore.GetNextAuditMessage);
             Assert.Contains(messages, message => message.EndsWith(" Restore DB IRIS_Core From Backup -> Complete"));
             Assert.Equal(backupRows.Concat(messages.Select(message => message.Substring(20))), AuditRows(Database("IRIS_Core")));
+
+            // A backup folder moved since: its map names Picture-N folders that are gone, so it fails and the live pictures stay.
+            Directory.Move(folder, folder + "-moved");
+            Assert.Equal(-1, new Restore().RestoreFromBackUp(folder + "-moved", ConnectionString("IRIS_RM"), ConnectionString("IRIS_Core"), "tester"));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(Site, "pics", "nested", "b.jpg")));
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace IRISBackupRestore
                         _vBackupSource = new DirectoryInfo(mapFolderArray[0]);
                         _vBackupDest = new DirectoryInfo(mapFolderArray[1]);
 
-                        if (_vBackupDest.Exists)
+                        if (_vBackupDest.Exists && _vBackupSource.Exists)
                         {
                             _vBackupDest.Delete(true);
                         }
