@@ -221,7 +221,7 @@ namespace IRISBackupRestore
             using (SqlConnection vConn = new SqlConnection(vConnectionString))
             {
                 vConn.Open();
-                vDBName = vConn.Database.ToString();
+                vDBName = vConn.Database;
                 ServerConnection vServerConnection = new ServerConnection(vConn);
                 Microsoft.SqlServer.Management.Smo.Server vServer = new Microsoft.SqlServer.Management.Smo.Server(vServerConnection);
                 BackupDeviceItem vBackupDeviceItem =

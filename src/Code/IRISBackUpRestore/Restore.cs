@@ -131,7 +131,7 @@ namespace IRISBackupRestore
             using (SqlConnection vConn = new SqlConnection(vConnectionString))
             {
                 vConn.Open();
-                vDBName = vConn.Database.ToString();
+                vDBName = vConn.Database;
                 vConn.ChangeDatabase("master");
                 ServerConnection vServerConnection = new ServerConnection(vConn);
                 Microsoft.SqlServer.Management.Smo.Server vServer = new Microsoft.SqlServer.Management.Smo.Server(vServerConnection);
