@@ -110,7 +110,7 @@ namespace IRISBackupRestore
                 vCmd.Parameters.Add(vSqlParameter);
 
                 // - Execute Stored Procedure
-                int rowsAffected = vCmd.ExecuteNonQuery();
+                vCmd.ExecuteNonQuery();
 
                 // - Commit Transaction
                 vTrans.Commit();
